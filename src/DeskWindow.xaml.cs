@@ -61,13 +61,18 @@ public partial class DeskWindow : Window
 
     private void Status(string text) => StatusText.Text = text;
 
+    // Where the key's code for the chosen layer is kept in the profile.
+    private int Place(KeySpec key) => Layer * Profile.MatrixSize + key.Index;
+
+    private void ShowKey(KeySpec key) =>
+        keyButtons[key.Index].Content = $"{key.Label}\n{CodeName(profile.Keys[Place(key)])}";
+
     // Fills every control from the profile.
     private void ShowProfile()
     {
         loading = true;
-        foreach (var key in layout)
-            keyButtons[key.Index].Content = $"{key.Label}\n{CodeName(profile.Keys[Layer * Profile.MatrixSize + key.Index])}";
-        CodeBox.SelectedItem = selected == null ? null : CodeName(profile.Keys[Layer * Profile.MatrixSize + selected.Index]);
+        foreach (var key in layout) ShowKey(key);
+        CodeBox.SelectedItem = selected == null ? null : CodeName(profile.Keys[Place(selected)]);
         MacroText.Text = profile.Macros[Math.Max(0, MacroSlotBox.SelectedIndex)];
         BrightnessSlider.Value = profile.Brightness;
         SpeedSlider.Value = profile.Speed;
@@ -97,8 +102,8 @@ public partial class DeskWindow : Window
     {
         if (loading || selected == null || CodeBox.SelectedItem is not string name) return;
         // Only the chosen layer changes; the other layers keep their own code for this key.
-        profile.Keys[Layer * Profile.MatrixSize + selected.Index] = KeyCodes.Qmk[name];
-        keyButtons[selected.Index].Content = $"{selected.Label}\n{name}";
+        profile.Keys[Place(selected)] = KeyCodes.Qmk[name];
+        ShowKey(selected);
     }
 
     private void MacroSlotChanged(object sender, SelectionChangedEventArgs e)
