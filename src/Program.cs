@@ -18,7 +18,7 @@ public static class MacroCodec
         // still encode to several times its length.
         if (text.Length > 4096) throw new InvalidDataException("Macro is too long.");
 
-var output = new List<byte>();
+        var output = new List<byte>();
         void Key(byte operation, byte code) =>
             output.AddRange([1, operation, code]);
 
