@@ -46,13 +46,13 @@ public static class MacroCodec
                 index = close + 1;
                 // Splitting at the first colon only, so "wait:100" gives ["wait", "100"] and
                 // anything after a second colon stays with the argument.
-                var delay = content.Split(':', 2);
-                var command = delay[0].ToLowerInvariant();
-                if (delay.Length == 2 && command == "wait")
+                var parts = content.Split(':', 2);
+                var command = parts[0].ToLowerInvariant();
+                if (parts.Length == 2 && command == "wait")
                 {
                     // The running total is added before the comparison, so the wait that pushes it
                     // past 5000 ms is the one rejected. Six waits of 1000 ms fail on the sixth.
-                    if (!int.TryParse(delay[1], out var milliseconds)
+                    if (!int.TryParse(parts[1], out var milliseconds)
                         || milliseconds is < 0 or > 1000
                         || (blockedMilliseconds += milliseconds) > 5000)
                         throw new InvalidDataException(
@@ -66,9 +66,9 @@ public static class MacroCodec
                     continue;
                 }
 
-                if (delay.Length == 2 && (command is "tap" or "down" or "up"))
+                if (parts.Length == 2 && (command is "tap" or "down" or "up"))
                 {
-                    var code = KeyCodes.Basic(delay[1]);
+                    var code = KeyCodes.Basic(parts[1]);
                     if (command == "down" && !held.Add(code))
                         throw new InvalidDataException("Key already held in macro.");
                     if (command == "up" && !held.Remove(code))
